@@ -13,7 +13,7 @@ using Gartetix.GartetixX.Data;
 using Gartetix.GartetixX.Log;
 using Gartetix.GartetixX.Localization;
 using Gartetix.GartetixX.ConnectionClient;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gartetix.GartetixX.Message;
 using Gartetix.GartetixX.Coop;
 
