@@ -37,6 +37,7 @@ namespace RalnoTor.Tests
             LicenceStaticTools.sLicenceXFile = new LicenceXFile();
             LicenceStaticTools.sLicenceCoreData = new LicenceCoreData();
             LicenceStaticTools.AvailableReadonlyLicences = 0;
+            CurrentState.ApplicationMode = ApplicationMode.LiteDataBase;
             Gartetix.GartetixX.Tools.IniTools.LicencePath = null;
             Directory.Delete(TempPath, true);
         }
