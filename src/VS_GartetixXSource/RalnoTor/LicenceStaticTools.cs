@@ -926,12 +926,12 @@ namespace Gartetix.GartetixX.LicenceX
             var lLicencesToDelete =
                 aContext.LicenceUsages.Where(s => s.ClientLastConnectionDate < lCurrentDateMinusCheckMinutes && !s.IsCurrentlyInLaptopMode).ToList();
 
-            var lLicenceWithHTMLBreakUsageNames = new List<string>();
+            var lRemovedLicenceUsageNames = new List<string>();
 
             foreach (var lLicenceUsageToDelete in lLicencesToDelete)
             {
                 aEnvironment.Log(ErrorLogLevel.Info, "LicenceCleanup", $"Licence Usages removed due to inactivity:\nUser: {lLicenceUsageToDelete.GartetixUserName}\nSystemName: {lLicenceUsageToDelete.ComputerName}\nCreationDate: {lLicenceUsageToDelete.CreationDate}\nLastConnectionDate: {lLicenceUsageToDelete.ClientLastConnectionDate}\nCollab: {lLicenceUsageToDelete.IsCollabLicence}\nLaptopMode: {lLicenceUsageToDelete.IsCurrentlyInLaptopMode}\nLicenceId: {lLicenceUsageToDelete.LicenceUsageID}");
-                lLicenceWithHTMLBreakUsageNames.Add($"{lLicenceUsageToDelete.GartetixUserName}|{lLicenceUsageToDelete.ComputerName}({lLicenceUsageToDelete.LicenceUsageID})");
+                lRemovedLicenceUsageNames.Add($"{lLicenceUsageToDelete.GartetixUserName}|{lLicenceUsageToDelete.ComputerName}({lLicenceUsageToDelete.LicenceUsageID})");
 
                 var lLicenceLog = aContext.LicenceLogs.FirstOrDefault(s => s.LicenceLogID == lLicenceUsageToDelete.LicenceLogID);
                 if (lLicenceLog != null)
@@ -942,9 +942,9 @@ namespace Gartetix.GartetixX.LicenceX
                 }
             }
 
-            if (lLicenceWithHTMLBreakUsageNames.Any())
+            if (lRemovedLicenceUsageNames.Any())
             {
-                WorkLogger.Instance.Log(aEnvironment, aContext, WorkLogModule.ApplicationEnvironmentSettings, WorkLogMethod.Delete, $"Licence Usages removed due to inactivity: {string.Join(",", lLicenceWithHTMLBreakUsageNames)}", aEnvironment.CurrentUser.UserID);
+                WorkLogger.Instance.Log(aEnvironment, aContext, WorkLogModule.ApplicationEnvironmentSettings, WorkLogMethod.Delete, $"Licence Usages removed due to inactivity: {string.Join(",", lRemovedLicenceUsageNames)}", aEnvironment.CurrentUser.UserID);
             }
 
             aContext.LicenceUsages.RemoveRange(lLicencesToDelete);
@@ -1004,15 +1004,15 @@ namespace Gartetix.GartetixX.LicenceX
             try
             {
                 LicenceCleanup(aEnvironment, aContext);
-                var lLicencesToDelete = aContext.LicenceUsages.FirstOrDefault(s => s.LicenceUsageID == aEnvironment.LicenceUsage.LicenceUsageID);
-                if (lLicencesToDelete != null && !lLicencesToDelete.IsCurrentlyInLaptopMode)
+                var lLicenceUsageToDelete = aContext.LicenceUsages.FirstOrDefault(s => s.LicenceUsageID == aEnvironment.LicenceUsage.LicenceUsageID);
+                if (lLicenceUsageToDelete != null && !lLicenceUsageToDelete.IsCurrentlyInLaptopMode)
                 {
-                    var lLicenceLog = aContext.LicenceLogs.FirstOrDefault(s => s.LicenceLogID == lLicencesToDelete.LicenceLogID);
+                    var lLicenceLog = aContext.LicenceLogs.FirstOrDefault(s => s.LicenceLogID == lLicenceUsageToDelete.LicenceLogID);
                     lLicenceLog.EndDateTime = DateTime.Now;
                     lLicenceLog.CleanShutdown = true;
                     lLicenceLog.TakenOfflineByID = aEnvironment.CurrentUserId;
 
-                    aContext.LicenceUsages.Remove(lLicencesToDelete);
+                    aContext.LicenceUsages.Remove(lLicenceUsageToDelete);
                     aContext.SaveChanges();
                 }
 
