@@ -11,8 +11,8 @@ using Xunit;
 
 namespace RalnoTor.Tests
 {
-    /// <summary>One test for each job that LicenceStaticTools offers the program.</summary>
-    public class JobTests : LicenceTestBase
+    /// <summary>One test for each call that LicenceStaticTools offers the program.</summary>
+    public class LicenceStaticToolsTests : LicenceTestBase
     {
         private void PutUndecryptableLicenceFile()
         {
